@@ -24,7 +24,7 @@ namespace Ventfreedom.Views
         // Gate for the paid commands; offers buying or activating when unlicensed.
         public static bool Require(string action, Window owner)
         {
-            if (Licensing.State == LicState.Valid) return true;
+            if (Licensing.State == LicenseState.Licensed) return true;
             if (Dialog.Show(owner, Localization.T("{0} faz parte da versão completa", action),
                 Localization.T("A temperatura é grátis. Para controlar o resfriamento, a tampa fechada e o programa que esquenta, ative a licença vitalícia por {0}.", "R$ 29,90"),
                 new[] { "Comprar ou ativar…", "Agora não" }) == 0)

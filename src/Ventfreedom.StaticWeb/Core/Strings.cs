@@ -603,6 +603,7 @@ namespace Ventfreedom.Core
 ["Esta licença é de outro app. O Ventfreedom para Windows tem licença própria."] = new[]{"This license belongs to another app. Ventfreedom for Windows has its own license."},
 ["O Ventfreedom para Windows foi feito para o Windows 10 e o Windows 11. Algumas funções podem não funcionar nesta versão."] = new[]{"Ventfreedom for Windows was made for Windows 10 and Windows 11. Some features may not work on this version."},
 ["Licença desativada"] = new[]{"License deactivated"},
-["A compra desta licença foi reembolsada ou contestada no cartão, então ela foi desativada neste computador. O app continua funcionando na versão grátis. Para voltar à versão completa, compre uma nova licença."] = new[]{"The purchase of this license was refunded or disputed on the card, so it was deactivated on this computer. The app keeps working as the free version. To get the full version back, buy a new license."}};
+["A compra desta licença foi reembolsada ou contestada no cartão, então ela foi desativada neste computador. O app continua funcionando na versão grátis. Para voltar à versão completa, compre uma nova licença."] = new[]{"The purchase of this license was refunded or disputed on the card, so it was deactivated on this computer. The app keeps working as the free version. To get the full version back, buy a new license."},
+["sensor do próprio processador"] = new[]{"the processor's own sensor"}};
     }
 }
