@@ -74,7 +74,6 @@ namespace Ventfreedom
         {
             base.OnClosed(e);
             Tray.Dispose();
-            Application.Current.Shutdown();
         }
     }
 }
