@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
-using Microsoft.Win32;
 using Ventfreedom.Core;
 using Xunit;
 
