@@ -117,7 +117,7 @@ namespace Ventfreedom.Core
                 {
                     UseShellExecute = string.IsNullOrEmpty(argumentos),
                     CreateNoWindow = !string.IsNullOrEmpty(argumentos),
-                    WindowStyle = ProcessWindowStyle.Hidden,
+                    WindowStyle = string.IsNullOrEmpty(argumentos) ? ProcessWindowStyle.Normal : ProcessWindowStyle.Hidden,
                 };
 
                 using (Process p = Process.Start(pinf))
