@@ -58,8 +58,8 @@ namespace Ventfreedom.Core
         {
             lock (Espera)
             {
-                DateTime sc;
-                if (Espera.TryGetValue(fonte, out sc) && DateTime.UtcNow < sc) return null;
+                DateTime fimDaEspera;
+                if (Espera.TryGetValue(fonte, out fimDaEspera) && DateTime.UtcNow < fimDaEspera) return null;
             }
             CoreReading r = ler();
             lock (Espera)
@@ -162,8 +162,8 @@ namespace Ventfreedom.Core
             foreach (var nome in new[] { @"Global\HWiNFO_SENS_SM2", "HWiNFO_SENS_SM2" })
                 try
                 {
-                    using (var acv = MemoryMappedFile.OpenExisting(nome, MemoryMappedFileRights.Read))
-                    using (var view = acv.CreateViewAccessor(0, 0, MemoryMappedFileAccess.Read))
+                    using (var mapa = MemoryMappedFile.OpenExisting(nome, MemoryMappedFileRights.Read))
+                    using (var view = mapa.CreateViewAccessor(0, 0, MemoryMappedFileAccess.Read))
                     {
                         // Teto de 8 MB de proposito: memoria alheia nao vira conta sem limite.
                         var mem = new byte[Math.Min(view.Capacity, 8u * 1024 * 1024)];
@@ -302,8 +302,8 @@ namespace Ventfreedom.Core
         {
             try
             {
-                using (MemoryMappedFile acv = MemoryMappedFile.OpenExisting(nomeDaArea))
-                using (MemoryMappedViewAccessor view = acv.CreateViewAccessor(0, 0, MemoryMappedFileAccess.Read))
+                using (MemoryMappedFile mapa = MemoryMappedFile.OpenExisting(nomeDaArea))
+                using (MemoryMappedViewAccessor view = mapa.CreateViewAccessor(0, 0, MemoryMappedFileAccess.Read))
                 {
                     // O cabecalho do Core Temp: offsets 1536/1540 = nucleos e processadores,
                     // 2684 = Fahrenheit, 2685 = leitura como distancia do TjMax,

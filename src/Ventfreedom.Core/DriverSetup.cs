@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using Ventfreedom.Core;
 
 namespace Ventfreedom.Core
 {
@@ -44,10 +43,10 @@ namespace Ventfreedom.Core
                                             @"Microsoft\WindowsApps\winget.exe");
                 if (File.Exists(local)) return local;
 
-                string fixO = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "WindowsApps");
-                if (Directory.Exists(fixO))
+                string pastaDosApps = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "WindowsApps");
+                if (Directory.Exists(pastaDosApps))
                 {
-                    string achado = Directory.GetDirectories(fixO, "Microsoft.DesktopAppInstaller_*")
+                    string achado = Directory.GetDirectories(pastaDosApps, "Microsoft.DesktopAppInstaller_*")
                                              .OrderByDescending(d => d)
                                              .Select(d => Path.Combine(d, "winget.exe"))
                                              .FirstOrDefault(File.Exists);

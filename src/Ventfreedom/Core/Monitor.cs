@@ -63,7 +63,7 @@ public sealed class SystemMonitor
                     Memory?.Invoke(mem);
                 }
 
-                if (DemoCelsius is double falso) Demonstrar(thermal);
+                if (DemoCelsius is not null) Demonstrar(thermal);
                 else Julgar(thermal);
 
                 LastThermal = thermal;
@@ -102,7 +102,7 @@ public sealed class SystemMonitor
     {
         if (t is null) return;
 
-        // A fonte mudou (NúcleoAberto ↔ ACPI): o horizonte de antes não vale mais.
+        // A fonte mudou (núcleo ↔ ACPI): o horizonte de antes não vale mais.
         if (t.FromCore != _eraDoNucleo)
         {
             _eraDoNucleo = t.FromCore;

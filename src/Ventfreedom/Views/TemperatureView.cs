@@ -241,13 +241,13 @@ public class TemperatureView : DockPanel
             return;
         }
 
-        var ok = Dialog.Show(window, "Instalar o driver de leitura",
+        var escolha = Dialog.Show(window, "Instalar o driver de leitura",
             "O sensor de temperatura fica dentro do processador e só é lido por um driver que trabalha no núcleo do Windows.\n\n" +
             "O Ventfreedom vai instalar o PawnIO, gratuito e assinado, feito só para isso. A instalação acontece uma única vez e pode levar um minuto." +
             " Se aparecer a tela do instalador, é só seguir com Avançar.",
             ["Instalar agora", "Abrir o passo a passo", "Cancelar"]);
-        if (ok == 1) { Ui.OpenUrl("https://vendor.example/pc/temperatura/"); return; }
-        if (ok != 0) return;
+        if (escolha == 1) { Ui.OpenUrl("https://vendor.example/pc/temperatura/"); return; }
+        if (escolha != 0) return;
 
         _fixHow.IsEnabled = false;
         _fixAgain.IsEnabled = false;
