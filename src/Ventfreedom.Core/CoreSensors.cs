@@ -420,8 +420,7 @@ namespace Ventfreedom.Core
                     using (var s = new ManagementObjectSearcher(@"root\WMI", "SELECT * FROM " + classe))
                         foreach (ManagementObject alvo in s.Get())
                         {
-                            double? c;
-                            c = AtkTemperatura(alvo, "DSTS", 0x00110011u) ?? AtkTemperatura(alvo, "DSTS", 0x00110013u);
+                            double? c = AtkTemperatura(alvo, "DSTS", 0x00110011u) ?? AtkTemperatura(alvo, "DSTS", 0x00110013u);
                             if (c != null)
                                 return new CoreReading { Celsius = c.Value, Name = "CPU (BIOS ASUS)", Source = "BIOS/UEFI do fabricante" };
                         }
@@ -498,7 +497,7 @@ namespace Ventfreedom.Core
                     "SELECT CurrentTemperatures FROM Lenovo_ThermalInformation"))
                     foreach (ManagementBaseObject bo in s.Get())
                     {
-                        var todos = ((ManagementObject)bo)["CurrentTemperatures"] as Array;
+                        var todos = bo["CurrentTemperatures"] as Array;
                         if (todos == null || todos.Length == 0) continue;
                         double? c = Numero(todos.GetValue(0));   // o sensor 0 e o do processador
                         if (c != null && c != 128 && CoreSensors.Plausivel(c.Value))

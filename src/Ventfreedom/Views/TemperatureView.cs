@@ -254,11 +254,7 @@ public class TemperatureView : DockPanel
         _fixText.Text = Localization.T("Instalando o driver de leitura. Isso pode levar um minuto.");
 
         string? detalhe = null;
-        System.Threading.Tasks.Task.Run(() =>
-        {
-            var resultado = DriverSetup.Instalar(out detalhe);
-            return resultado;
-        }).ContinueWith(t =>
+        System.Threading.Tasks.Task.Run(() => DriverSetup.Instalar(out detalhe)).ContinueWith(t =>
         {
             _fixHow.IsEnabled = true;
             _fixAgain.IsEnabled = true;
