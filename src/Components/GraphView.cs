@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
+using Ventfreedom.Core;
 
 namespace Ventfreedom
 {
@@ -11,7 +12,7 @@ namespace Ventfreedom
     public class GraphView : FrameworkElement
     {
         public List<double> Values = new List<double>();
-        public int Capacity = 150;
+        public int Capacity = SystemMonitor.Capacity;
         public string Unit = "°";
         public Func<double, SolidColorBrush> ColorFor = Theme.TempBrush;
         public (double, double)? FixedRange;

@@ -387,7 +387,7 @@ public class TemperatureView : DockPanel
     private void Step(int delta)
     {
         var level = (int)Cooling.Current + delta;
-        if (level < 0 || level > 2) return;
+        if (level < 0 || level > (int)Cooling.Level.Intense) return;
         Change((Cooling.Level)level);
     }
 
