@@ -86,10 +86,11 @@ namespace Ventfreedom.Core
                 return Resultado.Falhou;
             }
             detalhe = "instalador oficial";
-            if (!Rodar(exe, "", 900))
+            bool terminou = Rodar(exe, "", 900);
+            try { File.Delete(exe); } catch { }
+            if (!terminou)
                 return Resultado.NaoTerminou;   // o usuario cancelou ou o instalador falhou
 
-            try { File.Delete(exe); } catch { }
             if (!Conferir()) return Resultado.NaoTerminou;
             return Resultado.Instalado;
         }

@@ -87,11 +87,14 @@ namespace Ventfreedom.Core
                 SHGetFileInfo(path, attrs, ref info, (uint)Marshal.SizeOf(info), flags);
                 if (info.hIcon != IntPtr.Zero)
                 {
-                    var bmp = Imaging.CreateBitmapSourceFromHIcon(
-                        info.hIcon, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
-                    bmp.Freeze();
-                    Native.DestroyIcon(info.hIcon);
-                    result = bmp;
+                    try
+                    {
+                        var bmp = Imaging.CreateBitmapSourceFromHIcon(
+                            info.hIcon, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                        bmp.Freeze();
+                        result = bmp;
+                    }
+                    finally { Native.DestroyIcon(info.hIcon); }
                 }
             }
             catch

@@ -95,7 +95,7 @@ public static class Protection
         if (string.IsNullOrWhiteSpace(rawPath)) return (false, "Caminho inválido");
         // Caminhos com aspas, pipe, menor ou maior ficam de fora.
         if (rawPath.Any(c => char.IsControl(c) || c is '"' or '|' or '<' or '>')) return (false, "Nome com caracteres inválidos");
-        if (rawPath.StartsWith(@"\\")) return (false, "Caminhos de rede não são removidos");
+        if (rawPath.Replace('/', '\\').StartsWith(@"\\")) return (false, "Caminhos de rede não são removidos");
 
         string path;
         try { path = Path.GetFullPath(rawPath).TrimEnd(Path.DirectorySeparatorChar); }
@@ -113,7 +113,7 @@ public static class Protection
         }
 
         if (ForbiddenExact.Contains(path)) return (false, "Pasta do sistema");
-        if (ForbiddenPrefixes.Any(p => path.StartsWith(p, StringComparison.OrdinalIgnoreCase)))
+        if (ForbiddenPrefixes.Any(p => (path + "\\").StartsWith(p, StringComparison.OrdinalIgnoreCase)))
             return (false, "Área protegida do Windows");
         // A própria pasta do programa, qualquer pasta acima dela ou qualquer
         // caminho com o nome dele.
